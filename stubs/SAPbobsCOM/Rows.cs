@@ -1,6 +1,6 @@
 // Stand-in for the DI API library's business objects and their rows: only what GoodsReceiptPO
-// calls. A row is a set of named values; a set row is read back and written to the database
-// file under its property's name.
+// calls. A row keeps each value under the name of the property that sets it, and the database
+// file holds it under that same name.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
