@@ -98,16 +98,16 @@ namespace GoodsReceiptPO
                 {
                     // manage batch item
                     oDoc.Lines.BatchNumbers.BatchNumber = "B1";
-                    // Batch quantity is in inventory units. For example, 5 ordered at 12 per unit
+                    // Batch quantity is in inventory units. For example, 5 still open at 12 per unit
                     // gives 60.
-                    oDoc.Lines.BatchNumbers.Quantity = poDoc.Lines.Quantity * uomQty;
+                    oDoc.Lines.BatchNumbers.Quantity = poDoc.Lines.RemainingOpenQuantity * uomQty;
                 }
                 else
                 if (oItem.ManageSerialNumbers==BoYesNoEnum.tYES)
                 {
                     // manage serial items
 
-                    for (int j=0; j<poDoc.Lines.Quantity; j++)
+                    for (int j=0; j<poDoc.Lines.RemainingOpenQuantity; j++)
                     {
                         // Same pattern for serial rows: the first row is preset and is only
                         // appended after it gets a quantity.
@@ -153,16 +153,16 @@ namespace GoodsReceiptPO
                                 // Ties the bin row to the single batch row.
                                 oDoc.Lines.BinAllocations.SerialAndBatchNumbersBaseLine = 0;
                             }
-                            // The whole line quantity goes to one bin, in inventory units like the
+                            // The whole open quantity goes to one bin, in inventory units like the
                             // batch quantity.
-                            oDoc.Lines.BinAllocations.Quantity = poDoc.Lines.Quantity * uomQty;
+                            oDoc.Lines.BinAllocations.Quantity = poDoc.Lines.RemainingOpenQuantity * uomQty;
                         }
                     }
                 }
 
                 // Set last on purpose: the check before appending a line reads this quantity to
                 // tell whether the current line is already filled.
-                oDoc.Lines.Quantity = poDoc.Lines.Quantity;
+                oDoc.Lines.Quantity = poDoc.Lines.RemainingOpenQuantity;
 
                 created++;
             } // lines

@@ -46,20 +46,19 @@ namespace GoodsReceiptPO.Tests
             Assert.Contains("Connection to company successful.", output);
             Assert.Matches(@"Successfully done in \d+ ms \(3 lines\)", output);
             Assert.Equal("V1000", (string)receipt.Attribute("CardCode"));
+            // Lines 1 and 2 of order 1 are partly received: only what is still open is received.
             Assert.Equal(new[]
             {
                 "Lines:BaseType=22,BaseEntry=1,BaseLine=0,ItemCode=A100,WarehouseCode=01,Quantity=10 "
                 + "BinAllocations:BinAbsEntry=1,Quantity=10",
-                "Lines:BaseType=22,BaseEntry=1,BaseLine=1,ItemCode=B200,WarehouseCode=01,Quantity=5 "
-                + "BatchNumbers:BatchNumber=B1,Quantity=60 "
-                + "BinAllocations:BinAbsEntry=1,SerialAndBatchNumbersBaseLine=0,Quantity=60",
-                "Lines:BaseType=22,BaseEntry=1,BaseLine=2,ItemCode=S300,WarehouseCode=01,Quantity=3 "
+                "Lines:BaseType=22,BaseEntry=1,BaseLine=1,ItemCode=B200,WarehouseCode=01,Quantity=3 "
+                + "BatchNumbers:BatchNumber=B1,Quantity=36 "
+                + "BinAllocations:BinAbsEntry=1,SerialAndBatchNumbersBaseLine=0,Quantity=36",
+                "Lines:BaseType=22,BaseEntry=1,BaseLine=2,ItemCode=S300,WarehouseCode=01,Quantity=2 "
                 + "SerialNumbers:InternalSerialNumber=O1L3S1,Quantity=1 "
                 + "SerialNumbers:InternalSerialNumber=O1L3S2,Quantity=1 "
-                + "SerialNumbers:InternalSerialNumber=O1L3S3,Quantity=1 "
                 + "BinAllocations:BinAbsEntry=1,SerialAndBatchNumbersBaseLine=0,Quantity=1 "
-                + "BinAllocations:BinAbsEntry=1,SerialAndBatchNumbersBaseLine=1,Quantity=1 "
-                + "BinAllocations:BinAbsEntry=1,SerialAndBatchNumbersBaseLine=2,Quantity=1",
+                + "BinAllocations:BinAbsEntry=1,SerialAndBatchNumbersBaseLine=1,Quantity=1",
             }, receipt.Elements("Lines").Select(Describe));
         }
 

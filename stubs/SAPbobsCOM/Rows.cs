@@ -129,6 +129,7 @@ namespace SAPbobsCOM
         public int DocEntry => Get<int>();
         public int LineStatus => Get<int>();
         public double UnitsOfMeasurment => Get<double>();
+        public double RemainingOpenQuantity => Get<double>();
         public int BaseType { get => Get<int>(); set => Set(value); }
         public int BaseEntry { get => Get<int>(); set => Set(value); }
         public int BaseLine { get => Get<int>(); set => Set(value); }
