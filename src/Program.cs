@@ -53,7 +53,10 @@ namespace GoodsReceiptPO
             }
 
             Documents poDoc = (Documents)company.GetBusinessObject(BoObjectTypes.oPurchaseOrders);
-            poDoc.GetByKey(docEntry);
+            if (!poDoc.GetByKey(docEntry))
+            {
+                throw new Exception($"Purchase order '{docEntry}' not found");
+            }
 
             Documents oDoc = (Documents)company.GetBusinessObject(BoObjectTypes.oPurchaseDeliveryNotes);
             oDoc.CardCode = poDoc.CardCode;

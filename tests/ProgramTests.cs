@@ -76,7 +76,7 @@ namespace GoodsReceiptPO.Tests
         [Theory]
         [InlineData("PurchaseOrderEntry", "abc", "Error: Invalid PurchaseOrderEntry 'abc' in app.config", false)]
         [InlineData("PurchaseOrderEntry", "2", "Error: Line status must be open for all lines 'line: 1'", false)]
-        [InlineData("PurchaseOrderEntry", "99", "Failed (The document has no line with a quantity)", false)]
+        [InlineData("PurchaseOrderEntry", "99", "Error: Purchase order '99' not found", false)]
         [InlineData("BinLocationAbsEntry", "x", "(3 lines)", true)]
         public void OrderRules(string key, string value, string expected, bool written)
         {
