@@ -23,10 +23,11 @@ namespace GoodsReceiptPO
 
         private static void Main(string[] args)
         {
+            Company company = null;
             try
             {
                 Console.WriteLine(" Connecting to company...");
-                var company = ConnectToCompany();
+                company = ConnectToCompany();
                 Console.WriteLine();
 
                 Console.WriteLine(string.Format($"   Creating Goods Receipt PO... "));
@@ -37,6 +38,7 @@ namespace GoodsReceiptPO
             {
                 Console.WriteLine($"   Error: {ex.Message}");
             }
+            company?.Disconnect();
 
             // Waits for a key so the console output stays visible, on success and on error alike.
             Console.ReadKey();

@@ -43,6 +43,8 @@ namespace SAPbobsCOM
             return 0;
         }
 
+        public void Disconnect() => Database = null;
+
         internal int Fail(int code, string text)
         {
             lastErrorCode = code;
