@@ -30,7 +30,7 @@ namespace GoodsReceiptPO
                 company = ConnectToCompany();
                 Console.WriteLine();
 
-                Console.WriteLine(string.Format($"   Creating Goods Receipt PO... "));
+                Console.WriteLine("   Creating Goods Receipt PO... ");
                 CreateGoodsReceiptPO(company);
                 Console.WriteLine();
             }
@@ -181,7 +181,7 @@ namespace GoodsReceiptPO
             // error.
             if (lRetCode != 0)
             {
-                Console.WriteLine(string.Format($"   Failed ({company.GetLastErrorDescription()})"));
+                Console.WriteLine($"   Failed ({company.GetLastErrorDescription()})");
             }
             else
             {
