@@ -92,8 +92,7 @@ namespace GoodsReceiptPO
                 // current one has a quantity, so Quantity must stay the last field set on each
                 // line (see below).
                 if (oDoc.Lines.Quantity != 0) oDoc.Lines.Add();
-                // 22 is the purchase order object type, so the line is copied from the order.
-                oDoc.Lines.BaseType = 22;
+                oDoc.Lines.BaseType = (int)BoObjectTypes.oPurchaseOrders;
                 oDoc.Lines.BaseEntry = poDoc.Lines.DocEntry;
                 oDoc.Lines.BaseLine = poDoc.Lines.LineNum;
                 oDoc.Lines.ItemCode = poDoc.Lines.ItemCode;
