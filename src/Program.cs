@@ -121,7 +121,7 @@ namespace GoodsReceiptPO
                         // position i+1, not LineNum.
                         oDoc.Lines.SerialNumbers.InternalSerialNumber = $"O{docEntry}L{i + 1}S{j + 1}";
                         // uomQty is always 1 here, because other serial items were skipped above.
-                        oDoc.Lines.SerialNumbers.Quantity = (1) * uomQty;
+                        oDoc.Lines.SerialNumbers.Quantity = uomQty;
                     }
                 }
 
@@ -146,7 +146,7 @@ namespace GoodsReceiptPO
                                 oDoc.Lines.BinAllocations.BinAbsEntry = binAbsEntry;
                                 // Bin row s points to serial row s, one bin row per serial number.
                                 oDoc.Lines.BinAllocations.SerialAndBatchNumbersBaseLine = s;
-                                oDoc.Lines.BinAllocations.Quantity = (1) * uomQty;
+                                oDoc.Lines.BinAllocations.Quantity = uomQty;
                             }
                         }
                         else
